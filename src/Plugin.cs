@@ -139,14 +139,14 @@ namespace SolreTec.GoldPouch
             {
                 // Removes any patches applied before the failure so none of them run without the
                 // rest.
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(Id);
                 Logger.LogError(error);
             }
         }
 
         private void OnDestroy()
         {
-            if (harmony != null) harmony.UnpatchSelf();
+            if (harmony != null) harmony.UnpatchAll(Id);
         }
 
         /// <summary>
