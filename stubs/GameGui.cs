@@ -99,7 +99,6 @@ public class InventoryGui : MonoBehaviour
 public class SplitDialog : MonoBehaviour
 {
     public ItemDrop.ItemData m_item;
-    public Inventory m_inventory;
     public int m_maxAmount;
 
     public bool IsActive => gameObject.activeSelf;
@@ -107,7 +106,6 @@ public class SplitDialog : MonoBehaviour
     public void Show(ItemDrop.ItemData item, Inventory inventory)
     {
         m_item = item;
-        m_inventory = inventory;
         m_maxAmount = item.m_stack;
         gameObject.SetActive(true);
     }
