@@ -238,6 +238,9 @@ public class Inventory
         return true;
     }
 
+    /// <summary>
+    /// Places every item of fromInventory that fits, as AddItem places it but without calling it.
+    /// </summary>
     public void MoveAll(Inventory fromInventory)
     {
         foreach (ItemDrop.ItemData item in fromInventory.m_inventory.ToArray())
