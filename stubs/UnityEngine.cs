@@ -66,8 +66,8 @@ namespace UnityEngine
         public GameObject(string name, params System.Type[] components)
         {
             this.name = name;
-            Add(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
-            foreach (System.Type type in components) if (type != typeof(RectTransform)) Add(type);
+            Attach((Component)Activator.CreateInstance(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), true));
+            foreach (System.Type type in components) if (type != typeof(RectTransform)) Attach((Component)Activator.CreateInstance(type, true));
             foreach (MonoBehaviour behaviour in this.components.OfType<MonoBehaviour>().ToArray()) behaviour.Send("Awake");
         }
 
@@ -78,12 +78,6 @@ namespace UnityEngine
         public void SetActive(bool value) => active = value;
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-
-        private void Add(System.Type type)
-        {
-            Component component = (Component)Activator.CreateInstance(type, true);
-            Attach(component);
-        }
 
         private void Attach(Component component)
         {
