@@ -601,8 +601,7 @@ namespace SolreTec.GoldPouch
             {
                 foreach (KeyValuePair<ItemDrop.ItemData, ItemDrop.ItemData> copy in __state.Copies)
                 {
-                    bool removed = __state.Main.GetAllItems().Remove(copy.Value);
-                    if (!removed) copy.Key.m_stack -= copy.Value.m_stack;
+                    if (!__state.Main.GetAllItems().Remove(copy.Value)) copy.Key.m_stack -= copy.Value.m_stack;
                 }
                 pouch.GetAllItems().RemoveAll(item => item.m_stack <= 0);
                 InventoryHeight.SetValue(__state.Main, __state.Height);
