@@ -350,11 +350,11 @@ public static class Achievements
     public static bool IsCheatedAtAll() => m_cheatedAtAll;
 }
 
-public enum GlobalKeys { KeepItemsOnDeath = 23 }
+public enum GlobalKeys { }
 
 public static class Version
 {
-    public enum Item { Current = 110 }
+    public enum Item { }
 }
 
 public class ZoneSystem : MonoBehaviour

@@ -177,7 +177,7 @@ public class JobTests : PouchTest
         Assert.Equal(4, bag.GetHeight());
 
         bag.AddItem(World.Item("Coins", 100));
-        ZoneSystem.instance.SetGlobalKey(GlobalKeys.KeepItemsOnDeath);
+        ZoneSystem.instance.SetGlobalKey((GlobalKeys)23);
         Assert.Empty(player.CreateTombStone().GetInventory().GetAllItems());
         Assert.Equal(new[] { 100 }, Stacks(Pouch));
     }
