@@ -160,8 +160,6 @@ public class Inventory
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Action m_onChanged;
-
     public Inventory(string name, Sprite background, int width, int height)
     {
         m_width = width;
@@ -201,7 +199,6 @@ public class Inventory
         }
         bool placed = item.m_stack <= 0 || FreeCell(out item.m_gridPos);
         if (item.m_stack > 0 && placed) m_inventory.Add(item);
-        Changed(true, false);
         return placed;
     }
 
@@ -234,7 +231,6 @@ public class Inventory
         }
         target.m_stack += amount;
         fromInventory.RemoveItem(item, amount);
-        Changed(true, false);
         return true;
     }
 
@@ -263,18 +259,12 @@ public class Inventory
         }
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool removed = m_inventory.Remove(item);
-        Changed(false, false);
-        return removed;
-    }
+    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     public void RemoveItem(ItemDrop.ItemData item, int amount)
     {
         item.m_stack -= amount;
         if (item.m_stack <= 0) m_inventory.Remove(item);
-        Changed(false, false);
     }
 
     public bool ItemCheated(string name, int quality, bool matchWorldLevel) => Matching(name, quality, matchWorldLevel).Any(item => item.m_cheated);
@@ -286,7 +276,11 @@ public class Inventory
     /// </summary>
     private IEnumerable<ItemDrop.ItemData> Matching(string name, int quality, bool matchWorldLevel) => m_inventory.Where(item => item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality) && (!matchWorldLevel || item.m_worldLevel >= Game.m_worldLevel));
 
-    private void Changed(bool added, bool cheated) => m_onChanged?.Invoke();
+    /// <summary>
+    /// The game's notice that the inventory changed, which the plug-in sends; nothing in the stand-in
+    /// listens to it.
+    /// </summary>
+    private void Changed(bool added, bool cheated) { }
 }
 
 public class Player : MonoBehaviour

@@ -147,7 +147,6 @@ public class InventoryElement : MonoBehaviour
     public GameObject m_selected;
     public Image m_durability;
     public UITooltip m_tooltip;
-    public Vector2i m_pos;
 
     private void Awake()
     {
@@ -164,7 +163,10 @@ public class InventoryElement : MonoBehaviour
         m_tooltip = GetComponent<UITooltip>();
     }
 
-    public void Initialize(int x, int y) => m_pos = new Vector2i(x, y);
+    /// <summary>
+    /// Gives the element its grid cell, which nothing in the stand-in reads.
+    /// </summary>
+    public void Initialize(int x, int y) { }
 }
 
 public class UITooltip : MonoBehaviour

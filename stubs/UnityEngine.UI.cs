@@ -7,7 +7,7 @@ namespace UnityEngine.UI
 {
     public class Image : Behaviour
     {
-        public enum Type { Simple, Sliced }
+        public enum Type { Simple }
 
         private Sprite replacement;
 
@@ -46,7 +46,7 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData
     {
-        public enum InputButton { Left, Right }
+        public enum InputButton { Left }
 
         public InputButton button;
     }
